@@ -14,7 +14,7 @@ using System.Windows.Forms;
 
 internal static class Updater
 {
-    private const string ServerUrl = "http://203.0.113.10:11200";
+    private static readonly string ServerUrl = Environment.GetEnvironmentVariable("FFG_UPDATE_SERVER") ?? "http://203.0.113.10:11200";
     private const string GameExecutable = "FFG.exe";
     private const string UpdaterExecutable = "updater.exe";
     private const string CacheFileName = "update.cache";
