@@ -461,6 +461,7 @@ internal static class Updater
                     if (exception is WebException &&
                         GetStatusCode((WebException)exception) == HttpStatusCode.NotFound)
                     {
+                        DeleteIfExists(transfer);
                         throw;
                     }
                     if (!(exception is WebException))
@@ -473,6 +474,7 @@ internal static class Updater
                     }
                 }
             }
+            DeleteIfExists(transfer);
             throw new InvalidOperationException("Не удалось загрузить " + file.path + " после трёх попыток.", lastError);
         }
 
