@@ -879,6 +879,10 @@ internal static class Updater
 
         private void SetProgressMaximum(long maximum)
         {
+            if (IsDisposed)
+            {
+                return;
+            }
             BeginInvoke(new Action(delegate
             {
                 progressBar.Style = ProgressBarStyle.Continuous;
@@ -890,6 +894,10 @@ internal static class Updater
 
         private void SetProgressValue(long value)
         {
+            if (IsDisposed)
+            {
+                return;
+            }
             BeginInvoke(new Action(delegate
             {
                 int safeValue = value > int.MaxValue ? int.MaxValue : (int)value;
@@ -899,6 +907,10 @@ internal static class Updater
 
         private void SetFinished(string status, bool canLaunch)
         {
+            if (IsDisposed)
+            {
+                return;
+            }
             BeginInvoke(new Action(delegate
             {
                 statusLabel.Text = status;
@@ -909,6 +921,10 @@ internal static class Updater
 
         private void ShowOfflinePrompt(WebException exception)
         {
+            if (IsDisposed)
+            {
+                return;
+            }
             BeginInvoke(new Action(delegate
             {
                 progressBar.Style = ProgressBarStyle.Continuous;
@@ -932,6 +948,10 @@ internal static class Updater
 
         private void ShowUpdateFailure(Exception exception)
         {
+            if (IsDisposed)
+            {
+                return;
+            }
             BeginInvoke(new Action(delegate
             {
                 progressBar.Style = ProgressBarStyle.Continuous;
