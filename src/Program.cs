@@ -46,6 +46,8 @@ internal static class Updater
             }
 
             Application.Run(new UpdaterForm(root));
+            // Ends the worker too: Mono would wait for it while it waits on the server.
+            Environment.Exit(0);
         }
         catch (Exception exception)
         {

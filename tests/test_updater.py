@@ -1,5 +1,6 @@
 """End-to-end tests: the built updater.exe run with mono in a game folder, on the display,
 against the update server stand-in (run in-process so that its requests can be read)."""
+import ctypes
 import importlib.util
 import os
 import shutil
@@ -95,6 +96,21 @@ def click(name):
     subprocess.run(["xdotool", "mousemove", "--window", window(name), "5", "5", "click", "1"], check=True)
 
 
+def close(name):
+    """Sends the window WM_DELETE_WINDOW, as a window manager does when the player closes it."""
+    x11 = ctypes.CDLL("libX11.so.6")
+    x11.XOpenDisplay.restype = ctypes.c_void_p
+    x11.XInternAtom.argtypes, x11.XInternAtom.restype = [ctypes.c_void_p, ctypes.c_char_p, ctypes.c_int], ctypes.c_ulong
+    x11.XSendEvent.argtypes = [ctypes.c_void_p, ctypes.c_ulong, ctypes.c_int, ctypes.c_long, ctypes.c_void_p]
+    x11.XCloseDisplay.argtypes = [ctypes.c_void_p]
+    display, target = x11.XOpenDisplay(None), int(window(name))
+    # XClientMessageEvent as longs: type, serial, send_event, display, window, message_type, format, data
+    event = (ctypes.c_long * 24)(33, 0, 0, 0, target, x11.XInternAtom(display, b"WM_PROTOCOLS", 0), 32,
+                                 x11.XInternAtom(display, b"WM_DELETE_WINDOW", 0))
+    x11.XSendEvent(display, target, 0, 0, event)
+    x11.XCloseDisplay(display)
+
+
 def test_fresh_install_downloads_each_file(folders):
     release, game = folders
     write(release, "data/noise.bin", os.urandom(5000))
@@ -111,6 +127,24 @@ def test_fresh_install_downloads_each_file(folders):
     assert b'"data/noise.bin"' in read(game, "update.cache")
     assert os.listdir(os.path.join(game, ".update")) == []
     assert game_started(game)
+
+
+def test_closing_the_window_mid_download_ends_the_updater(folders):
+    release, game = folders
+    asked = threading.Event()
+
+    class Slow(Recorder):
+        def do_GET(self):
+            if self.path.startswith("/files/"):
+                asked.set()
+                time.sleep(2)
+            super().do_GET()
+
+    process = start(game, serve(release, handler=Slow).server_address[1])
+    assert asked.wait(30)
+    close("Atom Fishing: обновление")
+    assert process.wait(timeout=30) == 0
+    assert not os.path.exists(os.path.join(game, "updater-error.log"))
 
 
 def test_six_or_more_changes_come_in_one_batch(folders):
