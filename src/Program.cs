@@ -839,9 +839,9 @@ internal static class Updater
             for (int i = offset; i < offset + length; i++)
             {
                 byte value = buffer[i];
-                if (value >= (byte)'0' && value <= (byte)'7')
+                if (value >= '0' && value <= '7')
                 {
-                    result = result * 8 + (value - (byte)'0');
+                    result = result * 8 + (value - '0');
                 }
             }
             return result;
