@@ -142,7 +142,7 @@ internal static class Updater
     {
         try
         {
-            string[] backups = Directory.GetFiles(root, "updater.exe.*old");
+            string[] backups = Directory.GetFiles(root, UpdaterExecutable + ".*old");
             for (int i = 0; i < backups.Length; i++)
             {
                 DeleteQuietly(backups[i]);
