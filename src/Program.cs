@@ -51,7 +51,7 @@ internal static class Updater
         }
         catch (Exception exception)
         {
-            WriteStartupError(root, exception);
+            WriteErrorLog(root, exception);
             NativeMessageBox(IntPtr.Zero,
                               "Не удалось открыть окно обновления. Игра будет запущена без проверки обновлений.\n\nПодробности: " +
                               Path.Combine(root, ErrorLogFileName),
@@ -61,7 +61,7 @@ internal static class Updater
         }
     }
 
-    private static void WriteStartupError(string root, Exception exception)
+    private static void WriteErrorLog(string root, Exception exception)
     {
         try
         {
@@ -248,7 +248,7 @@ internal static class Updater
             }
             catch (Exception exception)
             {
-                WriteStartupError(root, exception);
+                WriteErrorLog(root, exception);
                 ShowUpdateFailure(exception);
             }
         }
